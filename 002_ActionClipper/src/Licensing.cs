@@ -31,7 +31,8 @@ public static class Licensing
 
     private const int OfflineGraceDays = 21;
     private const string VelbezoVendor = "DVL"; // PnP vendor ID for Velbezo displays
-    private const string Api = "https://api.lemonsqueezy.com/v1/licenses";
+    // ACTIONCLIPPER_LICENSE_API points the calls at another server, such as the stand-in in stubs/.
+    private static string Api => Environment.GetEnvironmentVariable("ACTIONCLIPPER_LICENSE_API") ?? "https://api.lemonsqueezy.com/v1/licenses";
     private const string RegPath = @"Software\Velbezo\ActionClipper"; // survives reinstalling
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
