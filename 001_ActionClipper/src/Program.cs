@@ -18,7 +18,9 @@ internal static class Program
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // Per-monitor scaling has to be set before any window is created.
+#if NETCOREAPP // .NET Framework and Mono have no SetHighDpiMode
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
         Application.Run(new TrayContext());
     }
 }
@@ -71,7 +73,9 @@ public sealed class RegisterForm : Form
         _search.Font = new Font("Segoe UI", 10f);
         _search.BackColor = Ui.FieldFill;
         _search.ForeColor = Ui.Ink;
+#if NETCOREAPP // nor TextBox.PlaceholderText
         _search.PlaceholderText = "title, owner, company, note…";
+#endif
         // Every keystroke rebuilds the whole grid from the store.
         _search.TextChanged += (_, _) => ReloadData();
         filterRow.Controls.Add(new RoundedField(_search) { Width = 320, Height = 32, Margin = new Padding(0) });
@@ -104,6 +108,7 @@ public sealed class RegisterForm : Form
         var gridHost = new Panel { Dock = DockStyle.Fill, BackColor = Ui.AppBg, Padding = new Padding(14, 0, 14, 14) };
         gridHost.Controls.Add(gridCard);
         Controls.Add(gridHost);
+        Controls.Add(Ui.Footer(this));
         Controls.Add(filterRow);
         // Docked controls lay out in reverse order of adding, so the header is added last to sit
         // at the very top, the filter row below it, and the grid fills what is left.
