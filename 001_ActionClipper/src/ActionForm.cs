@@ -95,7 +95,7 @@ internal sealed class ActionForm : Form
             fields.Controls.Add(new Label { Text = "Follow-ups", AutoSize = true, ForeColor = Ui.LabelInk, Margin = new Padding(2, 4, 0, 3) });
             fields.Controls.Add(_followUps);
             var add = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Ui.AppBg, Margin = new Padding(0, 6, 0, 6) };
-            add.Controls.Add(new RoundedField(_newFollowUp) { Width = 250, Height = 32, Margin = new Padding(0, 0, 8, 0) });
+            add.Controls.Add(new RoundedField(_newFollowUp) { Width = 222, Height = 32, Margin = new Padding(0, 0, 8, 0) });
             var addButton = Ui.ToolButton("Add follow-up", 32);
             addButton.Click += (_, _) => AddFollowUp();
             add.Controls.Add(addButton);

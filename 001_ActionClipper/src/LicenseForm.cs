@@ -42,7 +42,10 @@ internal sealed class LicenseForm : Form
         col.Controls.Add(_state);
         col.Controls.Add(Ui.Labelled("Licence key", _key, 440));
         var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Ui.AppBg, Margin = new Padding(0, 6, 0, 0) };
-        buttons.Controls.AddRange(new Control[] { _activate, buy, _remove });
+        var close = Ui.ToolButton("Close", 36);
+        close.DialogResult = DialogResult.OK;
+        CancelButton = close;
+        buttons.Controls.AddRange(new Control[] { _activate, buy, _remove, close });
         col.Controls.Add(buttons);
         col.Controls.Add(_message);
         Controls.Add(col);
