@@ -273,8 +273,7 @@ public class DesktopTests : DesktopTestData
     [Fact]
     public void Licence_window_refuses_an_empty_key_and_shows_the_servers_refusal()
     {
-        using var server = new ActionClipper.Stubs.LicenseServer(18765);
-        Environment.SetEnvironmentVariable("ACTIONCLIPPER_LICENSE_API", server.Api);
+        using var server = StartStandIn();
         var f = new LicenseForm();
         f.Show();
         var message = Field<Label>(f, "_message");

@@ -1,7 +1,4 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
-using ActionClipper.Stubs;
 using Microsoft.Win32;
 
 namespace ActionClipper.Tests;
@@ -18,17 +15,6 @@ public class LicensingTests : TestData
 
     private static void WriteRegistryStart(DateTime startUtc)
         => Registry.CurrentUser.CreateSubKey(@"Software\Velbezo\ActionClipper")!.SetValue("t", startUtc.Ticks.ToString());
-
-    private static LicenseServer StartStandIn()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var server = new LicenseServer(port);
-        Environment.SetEnvironmentVariable("ACTIONCLIPPER_LICENSE_API", server.Api);
-        return server;
-    }
 
     [Fact]
     public void A_new_install_is_in_a_14_day_trial_anchored_in_file_and_registry()

@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using ActionClipper.Stubs;
 using Microsoft.Win32;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +29,18 @@ public abstract class TestData : IDisposable
     {
         Environment.SetEnvironmentVariable("ACTIONCLIPPER_LICENSE_API", null);
         try { Directory.Delete(Root, true); } catch { }
+    }
+
+    /// <summary>Starts the licence server stand-in on a free local port and points Licensing at it.</summary>
+    protected static LicenseServer StartStandIn()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var server = new LicenseServer(port);
+        Environment.SetEnvironmentVariable("ACTIONCLIPPER_LICENSE_API", server.Api);
+        return server;
     }
 
     protected static ActionItem Item(int number, string title, ActionStatus status = ActionStatus.Open, DateTime? due = null, string? owner = null)
