@@ -7,9 +7,9 @@ internal sealed class SettingsForm : Form
     private static readonly (string Name, string Value)[] Providers =
         { ("Desktop mail (default)", "default"), ("Gmail", "gmail"), ("Outlook on the web", "outlook") };
 
-    private readonly TextBox _owners = ListBox(Lists.Owners);
-    private readonly TextBox _companies = ListBox(Lists.Companies);
-    private readonly TextBox _categories = ListBox(Lists.Categories);
+    private readonly TextBox _owners = LinesBox(Lists.Owners);
+    private readonly TextBox _companies = LinesBox(Lists.Companies);
+    private readonly TextBox _categories = LinesBox(Lists.Categories);
     private readonly DataGridView _contacts = new() { Width = 560, Height = 150, BackgroundColor = Ui.CardBg, BorderStyle = BorderStyle.None, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
     private readonly ComboBox _provider = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly TextBox _address = new() { Text = Lists.EmailAddress };
@@ -62,7 +62,7 @@ internal sealed class SettingsForm : Form
         Controls.Add(Ui.Footer(this));
     }
 
-    private static TextBox ListBox(List<string> items) => new() { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Text = string.Join(Environment.NewLine, items) };
+    private static TextBox LinesBox(List<string> items) => new() { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Text = string.Join(Environment.NewLine, items) };
 
     private void SaveLists()
     {
