@@ -43,13 +43,7 @@ internal sealed class ActionForm : Form
 
         var path = editMode ? Store.ImagePath(item) : null;
         if (image != null) FinalImage = new Bitmap(image);
-        else if (path != null && File.Exists(path))
-        {
-            // Read through a stream and copied, so the file stays free to be replaced on save.
-            using var s = File.OpenRead(path);
-            using var img = Image.FromStream(s);
-            FinalImage = new Bitmap(img);
-        }
+        else if (path != null && File.Exists(path)) FinalImage = Store.LoadImage(path);
         _picture.Image = FinalImage;
         _picture.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) _last = ToImage(e.Location); };
         _picture.MouseMove += (_, e) => Draw(e);

@@ -11,7 +11,7 @@ internal static class RichClip
     {
         try
         {
-            using var img = LoadCopy(imagePath);
+            using var img = Store.LoadImage(imagePath);
             Clipboard.SetImage(img);
             return true;
         }
@@ -26,7 +26,7 @@ internal static class RichClip
     {
         try
         {
-            using var img = LoadCopy(imagePath);
+            using var img = Store.LoadImage(imagePath);
             var html = "<pre style=\"font-family:Segoe UI,Arial,sans-serif\">" + WebUtility.HtmlEncode(body) + "</pre>"
                        + "<img src=\"data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(imagePath)) + "\"/>";
             var data = new DataObject();
@@ -37,14 +37,6 @@ internal static class RichClip
             return true;
         }
         catch { return false; }
-    }
-
-    // The image is copied so the file is not held open while it sits on the clipboard.
-    private static Bitmap LoadCopy(string path)
-    {
-        using var s = File.OpenRead(path);
-        using var img = Image.FromStream(s);
-        return new Bitmap(img);
     }
 
     /// <summary>

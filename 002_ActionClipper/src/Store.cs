@@ -53,6 +53,17 @@ public static class Store
         return name;
     }
 
+    /// <summary>
+    /// Reads an image into a bitmap of its own, so the file is not held open and stays free to be
+    /// replaced or deleted; the caller disposes it.
+    /// </summary>
+    public static Bitmap LoadImage(string path)
+    {
+        using var s = File.OpenRead(path);
+        using var img = Image.FromStream(s);
+        return new Bitmap(img);
+    }
+
     public static string? ImagePath(ActionItem item)
         => string.IsNullOrEmpty(item.ImageFile) ? null : Path.Combine(CapturesDir, item.ImageFile);
 
