@@ -354,7 +354,8 @@ public sealed class RegisterForm : Form
         if (rows.Count == 0) { Info("No actions to export."); return; }
         var html = Export.WriteHtmlRecap(rows);
         // Shell execute opens the HTML file in the default browser.
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(html) { UseShellExecute = true }); } catch { }
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(html) { UseShellExecute = true }); }
+        catch (Exception ex) { Info("The recap could not be opened (" + ex.Message + "). It is saved at " + html); return; }
         Info("Recap opened in your browser. Use Print (Ctrl+P) → Save as PDF to keep a PDF copy.");
     }
 

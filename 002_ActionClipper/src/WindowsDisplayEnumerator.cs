@@ -37,6 +37,7 @@ public sealed class WindowsDisplayEnumerator : IDisplayEnumerator
                 yield break;
             }
 
+            using (results)
             foreach (ManagementObject monitor in results)
             {
                 using (monitor)
