@@ -13,7 +13,7 @@ internal sealed class SettingsForm : Form
     private readonly DataGridView _contacts = new() { Width = 560, Height = 150, BackgroundColor = Ui.CardBg, BorderStyle = BorderStyle.None, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
     private readonly ComboBox _provider = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly TextBox _address = new() { Text = Lists.EmailAddress };
-    private readonly ComboBox _browser = new() { DropDownStyle = ComboBoxStyle.DropDown, Text = Lists.Browser };
+    private readonly ComboBox _browser = new() { DropDownStyle = ComboBoxStyle.DropDown };
 
     public SettingsForm()
     {
